@@ -47,7 +47,7 @@ public class ConsolidatingEventProcessor<TEventArgs>
 
         // the loop only stops once the queue hasn't changed at all since the last check,
         // so if events keep arriving faster than the sleep duration this loop never exits
-        while (running)
+        while (result == null)
         {
             await Task.Delay(sleepDuration);
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.FSharp.Control;
@@ -26,6 +27,30 @@ public class ConsolidatingEventProcessorTests
         }
 
         Assert.Equal(expected, await batch.Task.WaitAsync(timeout));
+    }
+
+    [Fact]
+    public async Task EventDuringHandlersFormsNextBatchAndNoBatchRepeats()
+    {
+        ConsolidatingEventProcessor<string> processor = new ConsolidatingEventProcessor<string>();
+        ConcurrentQueue<string[]> batches = new ConcurrentQueue<string[]>();
+        SemaphoreSlim raised = new SemaphoreSlim(0);
+        ManualResetEventSlim release = new ManualResetEventSlim();
+        processor.EventsReceived += (sender, events) =>
+        {
+            batches.Enqueue(Array.ConvertAll(events, e => e.Item2));
+            raised.Release();
+            release.Wait(timeout);
+        };
+
+        processor.HandleEvent("s", "a");
+        Assert.True(await raised.WaitAsync(timeout));
+        processor.HandleEvent("s", "b");
+        release.Set();
+        Assert.True(await raised.WaitAsync(timeout));
+        await Task.Delay(200);
+
+        Assert.Equal(new[] { new[] { "a" }, new[] { "b" } }, batches);
     }
 
     [Fact]
